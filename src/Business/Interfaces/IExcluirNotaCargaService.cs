@@ -1,0 +1,11 @@
+using System;
+
+namespace MonitorIntegracaoFusion.Business.Interfaces
+{
+    public interface IExcluirNotaCargaService
+    {
+        void ExcluirNotasCarga();
+
+        event Action OnFinalizar;
+    }
+}

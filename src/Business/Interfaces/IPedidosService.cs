@@ -1,0 +1,11 @@
+using System;
+
+namespace MonitorIntegracaoFusion.Business.Interfaces
+{
+    public interface IPedidosService
+    {
+        void EnviarPedidos();
+
+        event Action OnFinalizar;
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace MonitorIntegracaoFusion.Business.Interfaces
+{
+    public interface IProcessarEventosRoteirizadorService
+    {
+        void ProcessarEventosRoteirizador();
+        event Action OnFinalizar;
+    }
+}

@@ -1,0 +1,8 @@
+namespace MonitorIntegracaoFusion.Business.Interfaces
+{
+    public interface ITokenService
+    {
+        void VerificarValidadeTokenApiMU();
+        void ObterTokenApiMU();
+    }
+}

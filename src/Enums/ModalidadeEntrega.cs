@@ -1,0 +1,10 @@
+namespace MonitorIntegracaoFusion.Enums
+{
+    public enum ModalidadeEntrega
+    {
+        MODALIDADE_ENTREGA_AO_CLIENTE = 39666,
+        MODALIDADE_ENTREGA_CORREIO_TRANSPORTADORA = 39667,
+        MODALIDADE_ENTREGA_RETIRADA_LOJA = 39668,
+        MODALIDADE_ENTREGA_RETIRADA_PONTO_RETIRADA = 39669
+    }
+}

@@ -1,0 +1,8 @@
+namespace MonitorIntegracaoFusion.Enums
+{
+    public enum Oids
+    {
+        IntegradorFusion = 39733,
+        DadoAdicionalEventoRoteirizador = 39769
+    }
+}
