@@ -137,6 +137,8 @@ namespace MonitorIntegracaoFusion.Application
                 throw;
             }
 
+            _verificarVersaoApiService.Executar(_logger, _versaoMinimaApiMU, _versaoMonitor);
+
             _logger.Information("Verificando e configurando arquivo XML do monitor.");
             var xmlMonitorIntegracaoFusionWriter = new XmlMonitorIntegracaoFusionWriter();
             xmlMonitorIntegracaoFusionWriter.SetLogger(_logger);

@@ -1,4 +1,3 @@
-using GalraRo.MonitorIntegracaoFusion.Data.Models;
 using MonitorIntegracaoFusion.Enums;
 using Serilog.Core;
 

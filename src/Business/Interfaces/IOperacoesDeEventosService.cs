@@ -1,6 +1,3 @@
-using GalraRo.MonitorIntegracaoFusion.Data;
-using GalraRo.MonitorIntegracaoFusion.Data.Models;
-using GalraRo.MonitorIntegracaoFusion.Domain.Enum;
 using MonitorIntegracaoFusion.Application;
 using MonitorIntegracaoFusion.Enums;
 using MonitorIntegracaoFusion.Infrastructure.MU.Contracts;

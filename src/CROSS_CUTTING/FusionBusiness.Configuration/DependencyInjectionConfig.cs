@@ -1,5 +1,6 @@
 using AutoMapper;
 using Microsoft.Extensions.DependencyInjection;
+using Serilog;
 using Serilog.Events;
 using System.Configuration;
 
@@ -38,6 +39,7 @@ namespace MonitorIntegracaoFusion.Configuration
                             .CreateLogger();
 
             services.AddSingleton(logger);
+            Log.Logger = logger;
 
             #endregion Fim da COnfigura Serilog
 

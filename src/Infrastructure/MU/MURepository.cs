@@ -1,7 +1,6 @@
 using GalraRo.MonitorIntegracaoFusion.Domain.MU;
 using MonitorIntegracaoFusion.Application;
 using MonitorIntegracaoFusion.Helpers;
-using MonitorIntegracaoFusion.Infrastructure.Exceptions;
 using MonitorIntegracaoFusion.Infrastructure.Helpers;
 using MonitorIntegracaoFusion.Infrastructure.MU.Contracts;
 using MonitorIntegracaoFusion.Infrastructure.MU.DTO;

@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using MonitorIntegracaoFusion.Application;
 using MonitorIntegracaoFusion.Business.Interfaces;
 using MonitorIntegracaoFusion.Enums;
-using MonitorIntegracaoFusion.Infrastructure.ConfiguracaoAmbiente;
 using Serilog;
 using Serilog.Core;
 using System;

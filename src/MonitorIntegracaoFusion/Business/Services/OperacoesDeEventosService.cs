@@ -12,7 +12,6 @@ using MonitorIntegracaoFusion.Infrastructure.MU.Contracts;
 using MonitorIntegracaoFusion.Infrastructure.Fusion.DTO.BuscarDados;
 using System.IO;
 using System.Net;
-using MonitorIntegracaoFusion.Infrastructure.Fusion.DTO.Transportadora;
 
 namespace MonitorIntegracaoFusion.Business.Services
 {
