@@ -80,8 +80,6 @@ namespace MonitorIntegracaoFusion.Tests
             Assert.Equal(new[] { 10011, 10012 }, controles.Select(c => c.IdItemPedido).OrderBy(i => i));
             Assert.All(controles, c => Assert.Equal(ProcessadoComSucesso, c.OidStatus));
             Assert.Contains("\"pedido_erp\":\"1001-1\"", controles[0].JsonEnviadoRoteirizador);
-            // Pedido com quantidade zero: o agrupamento falha e nada vai ao Fusion.
-            Assert.DoesNotContain(fusion.Keys, k => k.StartsWith("1005-"));
         }
 
         [Fact]

@@ -62,6 +62,19 @@ namespace MonitorIntegracaoFusion.Tests
         }
 
         [Fact]
+        public void EnviarPedidos_PedidoQueFalhaNaMontagem_NaoVaiAoFusion_E_OsOutrosSeguem()
+        {
+            _ambiente.Servidores.MU.Pedido(1002).ListaProdutos[0].Dados["Quantidade"] = 0;
+
+            _ambiente.EnviarPedidos();
+
+            Assert.DoesNotContain(_ambiente.Servidores.Fusion.Pedidos.Keys, k => k.StartsWith("1002-"));
+            Assert.DoesNotContain(_ambiente.Servidores.MU.ControlePedidos, c => c.NumeroPedido == 1002);
+            Assert.Contains("1002", (string)Assert.Single(_ambiente.Servidores.MU.ElmahErrors)["Mensagem"]);
+            Assert.True(_ambiente.Servidores.Fusion.Pedidos.ContainsKey("1001-1"));
+        }
+
+        [Fact]
         public void FusionRecusaPedido_ControleFicaComErro_E_ComOMotivoDoFusion()
         {
             var controle = _ambiente.Servidores.MU.ControlePedidos.Single(c => c.NumeroPedido == 1006);
