@@ -67,6 +67,10 @@ namespace MonitorIntegracaoFusion.Tests
             // O erro do Fusion para o terceiro veículo da lista (índice 2) fica na transportadora 003.
             Assert.Equal(ProcessadoComErro, controles["003"].OidStatus);
             Assert.StartsWith("2&lt;", controles["003"].Observacao);
+
+            // Com o Fusion recusando o envio, a execução não conta como sucesso: a data da última execução com sucesso fica.
+            _ambiente.Servidores.Fusion.Usuario.Senha = "outra";
+            Assert.False(_ambiente.EnviarTransportadoras());
         }
 
         [Fact]

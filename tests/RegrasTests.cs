@@ -1,13 +1,16 @@
 using MonitorIntegracaoFusion.Application;
 using MonitorIntegracaoFusion.Infrastructure.MU;
 using MonitorIntegracaoFusion.Infrastructure.MU.DTO;
+using MonitorIntegracaoFusion.Stubs.MU;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace MonitorIntegracaoFusion.Tests
@@ -34,7 +37,7 @@ namespace MonitorIntegracaoFusion.Tests
         {
             _ambiente.EnviarPedidos();
 
-            // Pedido 1003: P-300 em duas linhas (1 x 40 com desconto unitário 2; 2 x 40 com desconto geral 6 e frete 3).
+            // Pedido 1003: P-300 em duas linhas (1 x 40 com desconto unitário 2; 2 x 40 com desconto unitário 2, desconto geral 6 e frete 3).
             var pedido = PedidoFusion("1003-1");
             var item = Assert.Single((JArray)pedido["itens"]);
             Assert.Equal(3m, (decimal)item["qtd"]);
@@ -72,6 +75,29 @@ namespace MonitorIntegracaoFusion.Tests
             Assert.DoesNotContain(_ambiente.Servidores.MU.ControlePedidos, c => c.NumeroPedido == 1002);
             Assert.Contains("1002", (string)Assert.Single(_ambiente.Servidores.MU.ElmahErrors)["Mensagem"]);
             Assert.True(_ambiente.Servidores.Fusion.Pedidos.ContainsKey("1001-1"));
+        }
+
+        [Fact]
+        public void EnviarPedidos_MaisDeUmaPaginaAguardando_CadaPaginaUmaVez_E_ErroDaPrimeiraNaoViraSucesso()
+        {
+            // Uma página inteira de pedidos que falham na montagem (quantidade zero) fica na fila, à frente dos outros.
+            var mu = _ambiente.Servidores.MU;
+            var tamanhoPagina = int.Parse(ConfigurationManager.AppSettings["pageSize"]);
+            var modelo = JsonConvert.SerializeObject(mu.Pedido(1002));
+            mu.Pedidos.InsertRange(0, Enumerable.Range(1, tamanhoPagina).Select(i =>
+            {
+                var pedido = JsonConvert.DeserializeObject<Pedido>(modelo);
+                pedido.NumeroPedido = 2000 + i;
+                pedido.ListaProdutos[0].Dados["Quantidade"] = 0;
+                return pedido;
+            }));
+
+            Assert.True(Task.Run(() => _ambiente.EnviarPedidos()).Wait(TimeSpan.FromSeconds(60)), "EnviarPedidos não terminou.");
+
+            Assert.True(_ambiente.Servidores.Fusion.Pedidos.ContainsKey("1001-1"));
+            Assert.Equal(tamanhoPagina, mu.ElmahErrors.Count);
+            var log = Path.Combine(_ambiente.Pasta, "logs", "EnviarPedidos", DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_") + ".txt");
+            Assert.Contains("concluída com ERRO!", File.ReadLines(log).Last());
         }
 
         [Fact]
@@ -117,6 +143,21 @@ namespace MonitorIntegracaoFusion.Tests
             Assert.EndsWith("Tipo Evento não tratado na integração", (string)retornos[70061]["retorno_carga"]);
             Assert.Equal(CargaErp(7001), (string)retornos[70012]["carga"]);
             Assert.Equal(3, _ambiente.Servidores.Fusion.Carga(7001).EtapaAtual);
+        }
+
+        [Fact]
+        public void BuscarCargas_RoteirizadoQueAMuRecusa_NaoEFinalizadoNoFusion_E_ControleFicaComErro()
+        {
+            _ambiente.EnviarPedidos();
+            _ambiente.BuscarCargasRoteirizadas();
+            var mu = _ambiente.Servidores.MU;
+            mu.Pedidos.Remove(mu.Pedido(1002));
+
+            _ambiente.BuscarCargasRoteirizadas();
+
+            Assert.Equal(1, _ambiente.Servidores.Fusion.Carga(7001).EtapaAtual);
+            Assert.All(mu.ControlePedidos.Where(c => c.NumeroPedido == 1001),
+                c => { Assert.Equal(ProcessadoComErro, c.OidStatus); Assert.Equal("Pedido 1002 não encontrado.", c.Observacao); });
         }
 
         [Fact]
@@ -184,16 +225,22 @@ namespace MonitorIntegracaoFusion.Tests
         }
 
         [Fact]
-        public void MuRepository_RespostaNaoAutorizada_ObtemNovoTokenETentaDeNovo()
+        public void MuRepository_TokenExpirado_ObtemNovoTokenETentaDeNovo()
         {
-            typeof(MURepository).GetField("_token", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            var tokens = _ambiente.Servidores.MU.Tokens.Count;
+            var repositorio = _ambiente.Servico<IMURepository>();
+            var tokens = _ambiente.Servidores.MU.Tokens;
 
-            var remessa = _ambiente.Servico<IMURepository>().GerarNumeroRemessa(new OrcamentoCargaDto { Orcamento = 1001 });
-
+            // A MU deixa de aceitar o token antes de cada chamada; a nova tentativa vai com um token novo,
+            // também nas consultas que levam o token na URL.
+            tokens.Clear();
+            var remessa = repositorio.GerarNumeroRemessa(new OrcamentoCargaDto { Orcamento = 1001 });
             Assert.False(remessa.HasError);
             Assert.Equal(1, remessa.Data.NumeroRemessa);
-            Assert.Equal(tokens + 1, _ambiente.Servidores.MU.Tokens.Count);
+            tokens.Clear();
+            Assert.Equal("canhotos", repositorio.ObterParametro("DIRETORIO_ARMAZENA_IMAGEM_CANHOTO_NF", 10).Data);
+            tokens.Clear();
+            Assert.True(repositorio.ObterCargasAguardandoRoteirizacao(1, 1).Data.HasEntities);
+            Assert.Single(tokens);
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace MonitorIntegracaoFusion.Business
                                 LogInfo(msg);
                                 FinalizarCargaInconsistente(carga, msg, string.Empty);
                             }
-                            else if (AtualizarDadosCargaNoERP(carga))
+                            else if (!AtualizarDadosCargaNoERP(carga))
                             {
                                 string[] cargasErp = carga.CargaErp.Split(",");
                                 string msgErroUnificacaoCarga = string.Empty;
@@ -102,7 +102,7 @@ namespace MonitorIntegracaoFusion.Business
                                     try
                                     {
                                         AtualizarCargaDto atualizarCargaDto = MontarAtualizacaoCarga(carga);
-                                        gravarControleRoteirizadorPedidoComErroEmAlgumMomento = GravarControleRoteirizacaoItens(carga, atualizarCargaDto, SituacaoIntegracaoSistema.Enviado, "Carga Atualizada (IdRomaneioRoteirizador) no ERP.");
+                                        gravarControleRoteirizadorPedidoComErroEmAlgumMomento |= GravarControleRoteirizacaoItens(carga, atualizarCargaDto, SituacaoIntegracaoSistema.Enviado, "Carga Atualizada (IdRomaneioRoteirizador) no ERP.");
                                     }
                                     catch (Exception ex)
                                     {
@@ -431,7 +431,7 @@ namespace MonitorIntegracaoFusion.Business
             bool gravarControleRoteirizadorPedidoComErroEmAlgumMomento = false;
             foreach (var pedidoCarga in atualizarCargaDto.Orcamentos)
             {
-                gravarControleRoteirizadorPedidoComErroEmAlgumMomento =
+                gravarControleRoteirizadorPedidoComErroEmAlgumMomento |=
                    _controleRoteirizacao.GravarAtualizarControleRoteirizadorPedido(
                                                          pedidoCarga.Orcamento,
                                                          pedidoCarga.Remessa,
@@ -450,7 +450,7 @@ namespace MonitorIntegracaoFusion.Business
             bool gravarControleRoteirizadorPedidoComErroEmAlgumMomento = false;
             foreach (var pedidoCarga in atualizarDadosCargaDto.Orcamentos)
             {
-                if (!_controleRoteirizacao.GravarAtualizarControleRoteirizadorPedido(
+                if (_controleRoteirizacao.GravarAtualizarControleRoteirizadorPedido(
                                                          pedidoCarga.Orcamento,
                                                          pedidoCarga.Remessa,
                                                          string.Empty,

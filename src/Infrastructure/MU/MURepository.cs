@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Dynamic;
+using System.Text.RegularExpressions;
 
 
 namespace MonitorIntegracaoFusion.Infrastructure.MU
@@ -48,7 +49,8 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                     if (inner is UnauthorizedAccessException)
                     {
                         log?.Error($"Sessão expirada. Tentando novamente.");
-                        GetToken();
+                        ObterTokenApiMU();
+                        uriChamadaGet = new Uri(Regex.Replace(url, "token=[^&]*", "token=" + _token.Token));
                         muResult = JsonHttpClient.GetAsyncDynamic<R, RetornoGenericoDto>(uriChamadaGet, "application/json").Result;
                         return true;
                     }
@@ -130,7 +132,8 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 {
                     if (inner is UnauthorizedAccessException)
                     {
-                        GetToken();
+                        ObterTokenApiMU();
+                        uriChamadaGet = new Uri(Regex.Replace(url, "token=[^&]*", "token=" + _token.Token));
                         muResult = JsonHttpClient.GetAsync<ResponseMuDto<R>>(uriChamadaGet, "application/json", retornoApi: retornoApi).Result;
                         return true;
                     }
@@ -162,7 +165,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 {
                     if (inner is UnauthorizedAccessException)
                     {
-                        GetToken();
+                        ObterTokenApiMU();
                         result = JsonHttpClient.PostAsync<dynamic, ResponseMuDto<R>>(new Uri(_urlBase + url + "?token=" + _token?.Token), JsonConvert.SerializeObject(dto)).Result;
                         return true;
                     }
@@ -189,7 +192,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 {
                     if (inner is UnauthorizedAccessException)
                     {
-                        GetToken();
+                        ObterTokenApiMU();
                         result = JsonHttpClient.PostAsyncDynamic<dynamic, R, RetornoGenericoDto>(new Uri(_urlBase + url + "?token=" + _token?.Token), JsonConvert.SerializeObject(dto)).Result;
                         return true;
                     }
@@ -308,7 +311,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 + (oidIntegracao != null ? "&OidIntegracao=" + oidIntegracao : string.Empty)
                 + (numeroPedido != null ? "&NumeroPedido=" + numeroPedido : string.Empty)
                 + (numeroRemessa != null ? "&Remessa=" + numeroRemessa : string.Empty)
-                + (dataFinal != null ? "&DataEmissaoInicial=" + (dataInicial != null ? ((DateTime)dataInicial).ToString("yyyy-MM-dd") : null) : string.Empty)
+                + (dataInicial != null ? "&DataEmissaoInicial=" + (dataInicial != null ? ((DateTime)dataInicial).ToString("yyyy-MM-dd") : null) : string.Empty)
                 + (dataFinal != null ? "&DataEmissaoFinal=" + (dataFinal != null ? ((DateTime)dataFinal).ToString("yyyy-MM-dd") : null) : string.Empty)
                 + $"&numeroPagina={numeroPagina}"
                 + "&tamanhoPagina=" + ConfigurationManager.AppSettings["pageSize"];
@@ -336,7 +339,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 + (idItemPedido != null ? "&IdItemPedido=" + idItemPedido : string.Empty)
                 + (numeroPedido != null ? "&NumeroPedido=" + numeroPedido : string.Empty)
                 + (numeroRemessa != null ? "&Remessa=" + numeroRemessa : string.Empty)
-                + (dataFinal != null ? "&DataEmissaoInicial=" + (dataInicial != null ? ((DateTime)dataInicial).ToString("yyyy-MM-dd") : null) : string.Empty)
+                + (dataInicial != null ? "&DataEmissaoInicial=" + (dataInicial != null ? ((DateTime)dataInicial).ToString("yyyy-MM-dd") : null) : string.Empty)
                 + (dataFinal != null ? "&DataEmissaoFinal=" + (dataFinal != null ? ((DateTime)dataFinal).ToString("yyyy-MM-dd") : null) : string.Empty)
                 + $"&numeroPagina={numeroPagina}"
                 + "&tamanhoPagina=1000";

@@ -61,7 +61,7 @@ namespace MonitorIntegracaoFusion.Business
 				{
                     LogInfo($"Buscando Cargas Aguardando Roteirização [Página:{pagina}]");
 
-                    cargas = _muRepository.ObterCargasAguardandoRoteirizacao(1, _fusionRepository.ObterOidPlataforma(), GetLog());
+                    cargas = _muRepository.ObterCargasAguardandoRoteirizacao(pagina, _fusionRepository.ObterOidPlataforma(), GetLog());
 
                     if (cargas.HasError) { throw new Exception(cargas.Error.UserMessage); }
                     if (!cargas.HasError && !cargas.Data.HasEntities)
@@ -76,7 +76,7 @@ namespace MonitorIntegracaoFusion.Business
                     LogInfo(JsonConvert.SerializeObject(cargas) ?? "");
 
                     LogInfo($"Processando [Página {pagina} de {paginacaoTotal}].");
-                    AlgumErroDuranteIntegracao = ProcessarPedidos(cargas);
+                    AlgumErroDuranteIntegracao |= ProcessarPedidos(cargas);
 
                     if (cargas.Data.IsLastPage) { break; }
                     pagina++;
@@ -200,9 +200,10 @@ namespace MonitorIntegracaoFusion.Business
             itensAgrupadosPorProduto.ForEach(item =>
             {
                 ItemPedidoFusionDto itemPedidoFusionDto = item.First();
+                decimal descontoUnitarioTotal = item.Sum(x => x.DescontoUnitario * x.Quantidade);
                 itemPedidoFusionDto.Quantidade = item.Sum(x => x.Quantidade);
                 itemPedidoFusionDto.SubTotal = item.Sum(x => x.SubTotal);
-                itemPedidoFusionDto.DescontoUnitario = item.Sum(x => x.DescontoUnitario);
+                itemPedidoFusionDto.DescontoUnitario = descontoUnitarioTotal / itemPedidoFusionDto.Quantidade;
                 itemPedidoFusionDto.DescontoGeralTotal = item.Sum(x => x.DescontoGeralTotal);
                 itemPedidoFusionDto.FreteTotal = item.Sum(x => x.FreteTotal);
                 itemPedidoFusionDto.AcrescimoTotal = item.Sum(x => x.AcrescimoTotal);

@@ -64,7 +64,7 @@ namespace MonitorIntegracaoFusion.Stubs.MU
 
         private static object Ok(object dados) => new { HasError = false, Error = (object)null, Data = dados };
 
-        private static object Erro(string mensagem) => new { HasError = true, Error = new { UserMessage = mensagem }, Data = (object)null };
+        private static object Erro(string mensagem) => new { HasError = true, Error = new { UserMessage = mensagem } };
 
         private static object ErroGenerico(string mensagem) => new { Error = mensagem, ErrorType = "Validacao", ErrorMessage = mensagem };
 

@@ -48,6 +48,7 @@ namespace MonitorIntegracaoFusion.Business
                 var numerosPaginas = 1;
                 int skip = pageSize;
                 bool finalLista = false;
+                bool erroAoProcessarLista = false;
                 var dataHoraAtual = ObterDataHoraAtualBD();
                 LogInfo("");
                 LogInfo($"Iniciando integração transportadoras API MU/Fusion|Data da última execução: " + ultimaExecucaoComSucesso + ".");
@@ -95,6 +96,7 @@ namespace MonitorIntegracaoFusion.Business
                             catch (Exception ex)
                             {
                                 LogInfo("Ocorreu erro ao processar lista: " + ex.ToString());
+                                erroAoProcessarLista = true;
                             }
                             #endregion
 
@@ -108,7 +110,7 @@ namespace MonitorIntegracaoFusion.Business
                     } while (contador < (listaTransportadoras.Count));
                 }
                 //Finalizar Monitor para Gravar Data Hora Execução
-                OnFinalizar(true, dataHoraAtual);
+                OnFinalizar(!erroAoProcessarLista, dataHoraAtual);
                 LogInfo($"Concluída integração transportadoras API MU/Fusion.");
                 LogInfo("");
             }

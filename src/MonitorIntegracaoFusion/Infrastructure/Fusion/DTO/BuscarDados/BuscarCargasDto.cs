@@ -67,7 +67,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.Fusion.DTO.BuscarDados
         {
             get
             {
-                if (string.IsNullOrEmpty(PedidoRemessa))
+                if (string.IsNullOrEmpty(PedidoRemessa) || PedidoRemessa.Split("-").Length != 2)
                     return 0;
 
                 return System.Convert.ToInt32(PedidoRemessa.Split("-")[1]);
