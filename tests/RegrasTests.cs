@@ -30,6 +30,9 @@ namespace MonitorIntegracaoFusion.Tests
 
         private JObject PedidoFusion(string pedidoRemessa) => _ambiente.Servidores.Fusion.Pedidos[pedidoRemessa];
 
+        private string UltimaLinhaDoLog(string integracao) =>
+            File.ReadLines(Path.Combine(_ambiente.Pasta, "logs", integracao, DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_") + ".txt")).Last();
+
         private JObject Evento(int codigo, int pedido) => _ambiente.Servidores.MU.Eventos.Single(e => (int)e["CodigoEvento"] == codigo && (int)e["NumeroPedido"] == pedido);
 
         [Fact]
@@ -96,8 +99,7 @@ namespace MonitorIntegracaoFusion.Tests
 
             Assert.True(_ambiente.Servidores.Fusion.Pedidos.ContainsKey("1001-1"));
             Assert.Equal(tamanhoPagina, mu.ElmahErrors.Count);
-            var log = Path.Combine(_ambiente.Pasta, "logs", "EnviarPedidos", DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_") + ".txt");
-            Assert.Contains("concluída com ERRO!", File.ReadLines(log).Last());
+            Assert.Contains("concluída com ERRO!", UltimaLinhaDoLog("EnviarPedidos"));
         }
 
         [Fact]
@@ -158,6 +160,8 @@ namespace MonitorIntegracaoFusion.Tests
             Assert.Equal(1, _ambiente.Servidores.Fusion.Carga(7001).EtapaAtual);
             Assert.All(mu.ControlePedidos.Where(c => c.NumeroPedido == 1001),
                 c => { Assert.Equal(ProcessadoComErro, c.OidStatus); Assert.Equal("Pedido 1002 não encontrado.", c.Observacao); });
+            // A unificação 7004, que vem depois na mesma execução e dá certo, não apaga o erro da 7001.
+            Assert.Contains("concluído com ERRO!", UltimaLinhaDoLog("BuscarCargasRoteirizadas"));
         }
 
         [Fact]
