@@ -18,14 +18,14 @@ namespace MonitorIntegracaoFusion
             var testando = false;
             var modoTeste = false;
             bool rodarTodasThreads = false;
-            bool rodandoY = false;
+            bool rodarEnviarTransportadoras = false;
             bool rodarObterEventosRoteirizador = false;
             bool rodarProcessarEventosRoteirizador = false;
-            bool rodandoExcluirNota = false;
-            bool rodandoExcluirPedido = false;
-            bool rodandoExcluirCarga = false;
-            bool rodandoExcluirNotaSemCarga = false;
-            bool rodandoExcluirPedidoSemCarga = false;
+            bool rodarExcluirPedidos = false;
+            bool rodarEnviarPedidos = false;
+            bool rodarBuscarCargas = false;
+            bool rodarExcluirNotas = false;
+            bool rodarEnviarNotas = false;
 
             var services = new ServiceCollection();
             ConfigureServices(services);
@@ -40,22 +40,22 @@ namespace MonitorIntegracaoFusion
                     switch (arg)
                     {
                         case "TRA":
-                            rodandoY = true;
+                            rodarEnviarTransportadoras = true;
                             continue;
                         case "PED":
-                            rodandoExcluirPedido = true;
+                            rodarEnviarPedidos = true;
                             continue;
                         case "EXC":
-                            rodandoExcluirNota = true;
+                            rodarExcluirPedidos = true;
                             continue;
                         case "EVN":
-                            rodandoExcluirPedidoSemCarga = true;
+                            rodarEnviarNotas = true;
                             continue;
                         case "EXN":
-                            rodandoExcluirNotaSemCarga = true;
+                            rodarExcluirNotas = true;
                             continue;
                         case "CRG":
-                            rodandoExcluirCarga = true;
+                            rodarBuscarCargas = true;
                             continue;
                         case "OEV":
                             rodarObterEventosRoteirizador = true;
@@ -80,7 +80,7 @@ namespace MonitorIntegracaoFusion
                 var processarEventosRoteirizadorService = serviceProvider.GetRequiredService<IProcessarEventosRoteirizadorService>();
                 var logger = serviceProvider.GetRequiredService<Serilog.ILogger>();
                 var versaoApiService = serviceProvider.GetRequiredService<IVerificarVersaoApiService>();
-                var main = new Application.Main(rodandoY, rodandoExcluirPedido, rodandoExcluirNota, rodandoExcluirPedidoSemCarga, rodandoExcluirNotaSemCarga, rodandoExcluirCarga, rodarObterEventosRoteirizador
+                var main = new Application.Main(rodarEnviarTransportadoras, rodarEnviarPedidos, rodarExcluirPedidos, rodarEnviarNotas, rodarExcluirNotas, rodarBuscarCargas, rodarObterEventosRoteirizador
                                                                 , rodarProcessarEventosRoteirizador, modoTeste, tokenService, transportadorasService, pedidosService, excluirPedidoCargaService
                                                                 , enviarNotasService, excluirNotaCargaService, buscaCargasRoteirizadasService, obterEventosRoteirizadorService
                                                                 , processarEventosRoteirizadorService, logger, versaoApiService);

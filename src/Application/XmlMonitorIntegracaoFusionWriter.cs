@@ -78,13 +78,13 @@ namespace MonitorIntegracaoFusion.Application
                 Directory.CreateDirectory(xmlFolderPath);
             }
 
-            XmlTextWriter textWritter = new XmlTextWriter(CarregarCaminhoCompletoArquivoXML(), null);
+            XmlTextWriter textWriter = new XmlTextWriter(CarregarCaminhoCompletoArquivoXML(), null);
 
-            textWritter.WriteStartDocument();
-            textWritter.Formatting = Formatting.Indented;
-            textWritter.WriteStartElement("MonitorIntegracaoFusion");
-            textWritter.WriteFullEndElement();
-            textWritter.Close();
+            textWriter.WriteStartDocument();
+            textWriter.Formatting = Formatting.Indented;
+            textWriter.WriteStartElement("MonitorIntegracaoFusion");
+            textWriter.WriteFullEndElement();
+            textWriter.Close();
         }
 
         public void Check()

@@ -241,12 +241,12 @@ namespace MonitorIntegracaoFusion.Business
             pedidoFusion.PodeFormarCarga = "N";
         }
 
-        private bool GravarControleRoteirizacaoItens(NotaFiscalSaidaIntegracaoDto nota, int idRomeneio, EnvioFusionDto retornoEnvioFusion)
+        private bool GravarControleRoteirizacaoItens(NotaFiscalSaidaIntegracaoDto nota, int idRomaneio, EnvioFusionDto retornoEnvioFusion)
         {
             var erro = false;
 
             foreach (var item in nota.Itens)
-                erro = _controleRoteirizacao.GravarControleRoteirizadorRetornoEnvioNotas(nota.NumeroOrdem, retornoEnvioFusion.JsonEnvio, retornoEnvioFusion.MensagemRetorno, retornoEnvioFusion.Situacao, item, idRomeneio, TipoIntegracao.EnviarNotasFiscais, nota.NumeroNotaFiscal);
+                erro = _controleRoteirizacao.GravarControleRoteirizadorRetornoEnvioNotas(nota.NumeroOrdem, retornoEnvioFusion.JsonEnvio, retornoEnvioFusion.MensagemRetorno, retornoEnvioFusion.Situacao, item, idRomaneio, TipoIntegracao.EnviarNotasFiscais, nota.NumeroNotaFiscal);
 
             return erro;
         }

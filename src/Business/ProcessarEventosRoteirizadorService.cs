@@ -99,31 +99,31 @@ namespace MonitorIntegracaoFusion.Business
                     LogInfo("Eventos gravados obtidos com sucesso.");
                     LogInfo(string.Format("Inciando processamento de eventos. [{0} eventos a serem processados].", responseEventosGravados.Data.Count()));
 
-                    foreach (var eventos in responseEventosGravados.Data)
+                    foreach (var evento in responseEventosGravados.Data)
                     {
                         try
                         {
-                            LogInfo(string.Format("Processando evento {0}-{1} ", eventos.CodigoEvento, eventos.DescricaoEvento) +
-                                    string.Format("- [NumeroCarga: {0} | IdRomaneio: {1}].", eventos.NumeroCarga, eventos.IdRomaneio));
+                            LogInfo(string.Format("Processando evento {0}-{1} ", evento.CodigoEvento, evento.DescricaoEvento) +
+                                    string.Format("- [NumeroCarga: {0} | IdRomaneio: {1}].", evento.NumeroCarga, evento.IdRomaneio));
 
-                            ProcessarEvento(eventos);
+                            ProcessarEvento(evento);
 
                             LogInfo(string.Format("Evento {0}-{1} - [NumeroCarga: {2} | IdRomaneio: {3}] processado com sucesso.",
-                                                                     eventos.CodigoEvento, eventos.DescricaoEvento, eventos.NumeroCarga, eventos.IdRomaneio));
+                                                                     evento.CodigoEvento, evento.DescricaoEvento, evento.NumeroCarga, evento.IdRomaneio));
                         }
                         catch (Exception ex)
                         {
                             hasError = true;
 
                             LogError(string.Format("Erro ao processar evento {0}-{1} - [NumeroCarga: {2} | IdRomaneio: {3}] da API Fusion: {4}",
-                                                                          eventos.CodigoEvento, eventos.DescricaoEvento,
-                                                                          eventos.NumeroCarga, eventos.IdRomaneio, ex.Message),
+                                                                          evento.CodigoEvento, evento.DescricaoEvento,
+                                                                          evento.NumeroCarga, evento.IdRomaneio, ex.Message),
                                      ex);
 
 
 
-                            ElmahErrorWriter.GravarElmahError(new Exception(string.Format("Erro ao obter e processar evento {0}-{1}", eventos.CodigoEvento, eventos.DescricaoEvento) +
-                                                                                 string.Format(" - [NumeroCarga: {0} | IdRomaneio: {1}] da API Fusion.", eventos.NumeroCarga, eventos.IdRomaneio), new Exception(ex.Message))
+                            ElmahErrorWriter.GravarElmahError(new Exception(string.Format("Erro ao obter e processar evento {0}-{1}", evento.CodigoEvento, evento.DescricaoEvento) +
+                                                                                 string.Format(" - [NumeroCarga: {0} | IdRomaneio: {1}] da API Fusion.", evento.NumeroCarga, evento.IdRomaneio), new Exception(ex.Message))
                             { Source = String.Format("MonitorIntegracaoFusion.{0}", TipoIntegracao.ProcessarEventosRoteirizador) }, ex);
                         }
                     }
@@ -311,7 +311,7 @@ namespace MonitorIntegracaoFusion.Business
                 if (_integrarSAM)
                 {
 
-                    _TratarSAM(evento, controleRoteirizadorNotaFiscalPorRomaneio, controleRoteirizadorNotaFiscal);
+                    TratarSAM(evento, controleRoteirizadorNotaFiscalPorRomaneio, controleRoteirizadorNotaFiscal);
 
 
                 }
@@ -341,7 +341,7 @@ namespace MonitorIntegracaoFusion.Business
             }
         }
 
-        private void _TratarSAM(EventoRoteirizadorDto evento, List<ControleRoteirizadorNotaFiscalDadosNFDto> controleRoteirizadorNotaFiscalPorRomaneio, ControleRoteirizadorNotaFiscalDadosNFDto nota)
+        private void TratarSAM(EventoRoteirizadorDto evento, List<ControleRoteirizadorNotaFiscalDadosNFDto> controleRoteirizadorNotaFiscalPorRomaneio, ControleRoteirizadorNotaFiscalDadosNFDto nota)
         {
             if (!_integrarSAM)
             {

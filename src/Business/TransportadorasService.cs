@@ -46,7 +46,7 @@ namespace MonitorIntegracaoFusion.Business
                 var pageSize = Convert.ToInt32(ConfigurationManager.AppSettings["pageSize"]);
                 var contadorPaginacao = 1;
                 var numerosPaginas = 1;
-                int skip = pageSize;
+                int quantidadePagina = pageSize;
                 bool finalLista = false;
                 bool erroAoProcessarLista = false;
                 var dataHoraAtual = ObterDataHoraAtualBD();
@@ -72,9 +72,9 @@ namespace MonitorIntegracaoFusion.Business
                         if (listaTransportadoras.Count - pageSize <= contador || listaTransportadoras.Count <= pageSize)
                         {
                             finalLista = true;
-                            skip = listaTransportadoras.Count - contador;
+                            quantidadePagina = listaTransportadoras.Count - contador;
                         }
-                        retornoPaginado = listaTransportadoras.GetRange(contador, skip);
+                        retornoPaginado = listaTransportadoras.GetRange(contador, quantidadePagina);
                         if (listaTransportadoras.Count > 0)
                         {
                             LogInfo($"Transportadoras recebidas da API MU");
@@ -85,7 +85,7 @@ namespace MonitorIntegracaoFusion.Business
                                 var listaVeiculos = _mapper.Map<List<VeiculoDto>>(retornoPaginado);
 
                                 #region Enviar Transportadoras para API Fusion
-                                LogInfo($"Enviando transportadoras para API Fusion. [Pagina {contadorPaginacao} de {numerosPaginas}] - Contador: {contador + skip}");
+                                LogInfo($"Enviando transportadoras para API Fusion. [Pagina {contadorPaginacao} de {numerosPaginas}] - Contador: {contador + quantidadePagina}");
                                 var retornoFusion = _fusionRepository.EnviarVeiculosParaFusion(listaVeiculos);
                                 #endregion
 

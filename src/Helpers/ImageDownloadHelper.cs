@@ -18,7 +18,7 @@ namespace MonitorIntegracaoFusion.Helpers
 
                     using (MemoryStream mem = new MemoryStream(data))
                     {
-                        using (var yourImage = Image.FromStream(mem))
+                        using (var imagem = Image.FromStream(mem))
                         {
                             // Path where the image will be saved
                             string saveLocation = caminhoGravacao + "\\" + nomeImagem;
@@ -32,7 +32,7 @@ namespace MonitorIntegracaoFusion.Helpers
                                 var erro = e.Message;
                             }                            
 
-                            yourImage.Save(saveLocation, ImageFormat.Jpeg);
+                            imagem.Save(saveLocation, ImageFormat.Jpeg);
 
                             return saveLocation;
                         }

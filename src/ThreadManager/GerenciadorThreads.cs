@@ -219,7 +219,7 @@ namespace MonitorIntegracaoFusion.ThreadManager
         {
             Guid uuid = xmlMonitorIntegracaoFusionWriter.GetUuid(tipoIntegracao.ToString());
 
-            if (xmlMonitorIntegracaoFusionWriter.IsToBeExecuted(tipoIntegracao.ToString()) && VeriricarIntervaloExecucao(tipoIntegracao, xmlMonitorIntegracaoFusionWriter))
+            if (xmlMonitorIntegracaoFusionWriter.IsToBeExecuted(tipoIntegracao.ToString()) && VerificarIntervaloExecucao(tipoIntegracao, xmlMonitorIntegracaoFusionWriter))
             {
                 if (threadMonitor?.Thread?.IsAlive == true)
                 {
@@ -370,7 +370,7 @@ namespace MonitorIntegracaoFusion.ThreadManager
             }
         }
 
-        private bool VeriricarIntervaloExecucao(TipoIntegracao tipo, XmlMonitorIntegracaoFusionWriter xmlMonitorIntegracaoFusionWriter)
+        private bool VerificarIntervaloExecucao(TipoIntegracao tipo, XmlMonitorIntegracaoFusionWriter xmlMonitorIntegracaoFusionWriter)
         {
             int timesleepMilliseconds = xmlMonitorIntegracaoFusionWriter.GetMilliseconds(tipo.ToString());
             DateTime lastExecutionTime = xmlMonitorIntegracaoFusionWriter.GetLastExecution(tipo.ToString());

@@ -312,9 +312,9 @@ namespace MonitorIntegracaoFusion.Business.Services
                 LogInfo("Validando existência do caminho de gravação: [" + caminho + "].");
                 if (!Directory.Exists(caminho))
                 {
-                    var msgErr0 = "Caminho de gravação: [" + caminho + "] inexistente ou inválido.";
-                    LogError(msgErr0);
-                    throw new Exception(msgErr0);
+                    var msgCaminhoInexistente = "Caminho de gravação: [" + caminho + "] inexistente ou inválido.";
+                    LogError(msgCaminhoInexistente);
+                    throw new Exception(msgCaminhoInexistente);
                 }
             }
             catch (Exception ex)

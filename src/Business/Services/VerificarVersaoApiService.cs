@@ -37,10 +37,10 @@ namespace MonitorIntegracaoFusion.Business.Services
 
                 var versaoAplicacaoRetorno = response.Data.VersaoAplicacao;
 
-                var s = versaoAplicacaoRetorno.Split(".");
-                var s1 = versaoAceita.Split(".");
-                string versaoFormatadaAplicacaoRetorno = $"{s[0].PadLeft(3, '0')}{s[1].PadLeft(5, '0')}{s[2].PadLeft(5, '0')}";
-                string versaoAceitaFormatada = $"{s1[0].PadLeft(3, '0')}{s1[1].PadLeft(5, '0')}{s1[2].PadLeft(5, '0')}";
+                var partesVersaoRetorno = versaoAplicacaoRetorno.Split(".");
+                var partesVersaoAceita = versaoAceita.Split(".");
+                string versaoFormatadaAplicacaoRetorno = $"{partesVersaoRetorno[0].PadLeft(3, '0')}{partesVersaoRetorno[1].PadLeft(5, '0')}{partesVersaoRetorno[2].PadLeft(5, '0')}";
+                string versaoAceitaFormatada = $"{partesVersaoAceita[0].PadLeft(3, '0')}{partesVersaoAceita[1].PadLeft(5, '0')}{partesVersaoAceita[2].PadLeft(5, '0')}";
 
                 int result = string.Compare(versaoFormatadaAplicacaoRetorno, versaoAceitaFormatada);
                 if (result < 0)

@@ -410,9 +410,9 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
             return JsonHttpClient.GetAsync<ResponseMuDto<PageMessageDto<ControleRoteirizadorNotaFiscalDadosNFDto>>>(new Uri(parametrosCompletos)).Result;
         }
 
-        public ResponseMuDto<int> AtualizarCarga(AtualizarCargaDto CargaDto)
+        public ResponseMuDto<int> AtualizarCarga(AtualizarCargaDto cargaDto)
         {
-            return JsonHttpClient.PostAsync<dynamic, ResponseMuDto<int>>(new Uri(_urlBase + "OrcamentoIntegracao/AtualizarCarga?token=" + _token.Token), JsonConvert.SerializeObject(CargaDto)).Result;
+            return JsonHttpClient.PostAsync<dynamic, ResponseMuDto<int>>(new Uri(_urlBase + "OrcamentoIntegracao/AtualizarCarga?token=" + _token.Token), JsonConvert.SerializeObject(cargaDto)).Result;
         }
 
         public ResponseMuDto<bool> AtualizarDadosCargaRoteirizador(AtualizarDadosCargaRoteirizadorDto dadosCargaDto)
@@ -430,9 +430,9 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
             return JsonHttpClient.PostAsync<dynamic, ResponseMuDto<bool>>(new Uri(_urlBase + "SAM/gravar?token=" + _token.Token), JsonConvert.SerializeObject(sam)).Result;
         }
 
-        public ResponseMuDto<bool> GravarControleRoteirizadorTransportadora(ControleRoteirizadorTransportadoraDto controleRoteirizadortransportadoraDto)
+        public ResponseMuDto<bool> GravarControleRoteirizadorTransportadora(ControleRoteirizadorTransportadoraDto controleRoteirizadorTransportadoraDto)
         {
-            return JsonHttpClient.PostAsync<dynamic, ResponseMuDto<bool>>(new Uri(_urlBase + "ControleRoteirizadorTransportadora/gravar?token=" + _token.Token), JsonConvert.SerializeObject(controleRoteirizadortransportadoraDto)).Result;
+            return JsonHttpClient.PostAsync<dynamic, ResponseMuDto<bool>>(new Uri(_urlBase + "ControleRoteirizadorTransportadora/gravar?token=" + _token.Token), JsonConvert.SerializeObject(controleRoteirizadorTransportadoraDto)).Result;
         }
 
         public ResponseMuDto<GerarRemessaDto> GerarNumeroRemessa(OrcamentoCargaDto pedidoGerarRemessaDto)
@@ -504,7 +504,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
 
         public ResponseMuDto<string> ObterParametro(string nomeInterno, int? oidFilial = null, Logger log = null)
         {
-            string Parametros = _urlBase
+            string parametros = _urlBase
                 + "comum/parametro?token="
                 + _token.Token
                 + (oidFilial != null ? "&oidItem=" + oidFilial : String.Empty)
@@ -512,9 +512,9 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 + nomeInterno;
 
             if(log != null)
-                log.Information("Chamada API Mu: " + Parametros);
+                log.Information("Chamada API Mu: " + parametros);
 
-            var result = GetSemResponse<string>(Parametros, log);
+            var result = GetSemResponse<string>(parametros, log);
 
             return result;
         }

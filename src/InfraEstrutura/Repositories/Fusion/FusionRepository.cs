@@ -39,13 +39,13 @@ namespace MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
 
         public MonitorIntegracaoFusionDto.BuscarDados.BuscarCargasDto ObterCargasRoteirizadasFusion()
         {
-            MonitorIntegracaoFusionDto.BuscarDados.BuscarCargasDto pedidoRepose = new MonitorIntegracaoFusionDto.BuscarDados.BuscarCargasDto();
-            List<MonitorIntegracaoFusionDto.BuscarDados.CargaDto> cargas = JsonConvert.DeserializeObject<List<MonitorIntegracaoFusionDto.BuscarDados.CargaDto>>(SoapClient.ChamarWebServiceComJson("getIntErp", string.Empty, pedidoRepose), new JsonSerializerSettings()
+            MonitorIntegracaoFusionDto.BuscarDados.BuscarCargasDto buscarCargasDto = new MonitorIntegracaoFusionDto.BuscarDados.BuscarCargasDto();
+            List<MonitorIntegracaoFusionDto.BuscarDados.CargaDto> cargas = JsonConvert.DeserializeObject<List<MonitorIntegracaoFusionDto.BuscarDados.CargaDto>>(SoapClient.ChamarWebServiceComJson("getIntErp", string.Empty, buscarCargasDto), new JsonSerializerSettings()
             {
                 NullValueHandling = NullValueHandling.Ignore
             });
-            pedidoRepose.Cargas = cargas;
-            return pedidoRepose;
+            buscarCargasDto.Cargas = cargas;
+            return buscarCargasDto;
         }
                 
         public MonitorIntegracaoFusionDto.BuscarDados.BasicReturnFusionDto AtualizarCargaFusion(MonitorIntegracaoFusionDto.BuscarDados.EnviarCargaDto carga)

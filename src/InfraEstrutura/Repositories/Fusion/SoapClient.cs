@@ -120,18 +120,18 @@ namespace GalraRo.MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
 
         private static string MontarXmlSoap(string metodo, string usuario, string senha, string dadosJson)
         {
-            XNamespace xmlsns = "http://schemas.xmlsoap.org/soap/envelope/";
+            XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
             XNamespace xmlns = "urn:myInputNamespace";
             XNamespace xsi = "http://www.w3.org/2001/XMLSchema-instance";
             XNamespace xsd = "http://www.w3.org/2001/XMLSchema";
 
             var doc = new XDocument(
                             new XDeclaration("1.0", "UTF-8", "no"),
-                            new XElement(xmlsns + "Envelope",
+                            new XElement(soap + "Envelope",
                                     new XAttribute((XNamespace)XNamespace.Xmlns + "xsi", xsi),
                                     new XAttribute((XNamespace)XNamespace.Xmlns + "xsd", xsd),
-                                    new XAttribute((XNamespace)XNamespace.Xmlns + "soap", xmlsns),
-                                    new XElement(xmlsns + "Body",
+                                    new XAttribute((XNamespace)XNamespace.Xmlns + "soap", soap),
+                                    new XElement(soap + "Body",
                                         new XElement(xmlns + metodo,
                                             new XElement(xmlns + "login", usuario),
                                             new XElement(xmlns + "senha", senha),
@@ -143,18 +143,18 @@ namespace GalraRo.MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
 
         private static string MontarXmlSoapDados(string metodo, string usuario, string senha, Dictionary<string, string> dadosXml)
         {
-            XNamespace xmlsns = "http://schemas.xmlsoap.org/soap/envelope/";
+            XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
             XNamespace xmlns = "urn:myInputNamespace";
             XNamespace xsi = "http://www.w3.org/2001/XMLSchema-instance";
             XNamespace xsd = "http://www.w3.org/2001/XMLSchema";
 
             var doc = new XDocument(
                             new XDeclaration("1.0", "UTF-8", "no"),
-                            new XElement(xmlsns + "Envelope",
+                            new XElement(soap + "Envelope",
                                     new XAttribute((XNamespace)XNamespace.Xmlns + "xsi", xsi),
                                     new XAttribute((XNamespace)XNamespace.Xmlns + "xsd", xsd),
-                                    new XAttribute((XNamespace)XNamespace.Xmlns + "soap", xmlsns),
-                                    new XElement(xmlsns + "Body",
+                                    new XAttribute((XNamespace)XNamespace.Xmlns + "soap", soap),
+                                    new XElement(soap + "Body",
                                         new XElement(xmlns + metodo,
                                             new XElement(xmlns + "login", usuario),
                                             new XElement(xmlns + "senha", senha)))));
