@@ -44,7 +44,7 @@ namespace MonitorIntegracaoFusion.Business
             retorno.JsonEnvio = responseFusion.JsonEnvio;
             if(responseFusion.Sucesso)
             {
-                retorno.Situacao = exclusaoPedido ? SituacaoIntegracaoSistema.EnvioExclusaoOk : SituacaoIntegracaoSistema.ProcessadoComSucesso;
+                retorno.Situacao = exclusaoPedido ? SituacaoIntegracaoSistema.ExcluidoComSucesso : SituacaoIntegracaoSistema.ProcessadoComSucesso;
                 retorno.MensagemRetorno = $"[{tipoIntegracao}] Pedido [{pedidoFusion.NumeroPedido}] | Remessa nº [{pedidoFusion.Remessa} " +
                                             $"| Carga: {pedidoFusion.NumeroCarga}] enviado para API Fusion com sucesso [{(exclusaoPedido ? "Exclusão" : "Envio")}].";
                 LogInfo(retorno.MensagemRetorno);

@@ -8,7 +8,6 @@ namespace MonitorIntegracaoFusion.Enums
         ProcessadoComErro = 38621,
         Excluido = 38680,
         ExcluidoComSucesso = 39849,
-        EnvioExclusaoOk = ExcluidoComSucesso,
         Cancelado = 38681
     }
 }
