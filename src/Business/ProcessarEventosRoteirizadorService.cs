@@ -415,17 +415,17 @@ namespace MonitorIntegracaoFusion.Business
         {
             LogInfo($"Validando DE/PARA para o CodigoMotivoDevolucao: {evento.CodigoMotivoDevolucao}.");
 
-            var response = _muRepository.ObterAditivosPorDadoAdicional(39769, evento.CodigoMotivoDevolucao);
+            var response = _muRepository.ObterAditivosPorDadoAdicional((int)Oids.DadoAdicionalEventoRoteirizador, evento.CodigoMotivoDevolucao);
 
             if (response.HasError)
             {
                 throw new Exception("Erro ao verificar DE/PARA de Dado Adicional e CodigoMotivoDevolucao para " +
-                                    string.Format("[DadoAdicional: {0} | OidItem: {1}] ", 39769, evento.CodigoMotivoDevolucao) +
+                                    string.Format("[DadoAdicional: {0} | OidItem: {1}] ", (int)Oids.DadoAdicionalEventoRoteirizador, evento.CodigoMotivoDevolucao) +
                                     string.Format("do ID Evento Roteirizador {0}. ", evento.IdInternoEventoRoteirizador) +
                                     string.Format("Tipo de ocorrência SAC [{0} / {1}] : ", evento.CodigoEvento, evento.DescricaoEvento) + response.Error.UserMessage);
             }
 
-            if (response == null || response.Data == null || response.Data == null || response.Data.Count == 0 || response.Data.Count > 1 || response.Data.First().OidItem != evento.CodigoMotivoDevolucao)
+            if (response == null || response.Data == null || response.Data.Count == 0 || response.Data.Count > 1 || response.Data.First().OidItem != evento.CodigoMotivoDevolucao)
             {
 
                 LogError($"Não foi encontrado o código motivo de devolução [{evento.CodigoMotivoDevolucao}] no ERP.", null);
@@ -433,7 +433,7 @@ namespace MonitorIntegracaoFusion.Business
                 _operacoesDeEventoService.AtualizarHistoricoNotaDadoAdicionalNaoEncontrado(numeroOrdem, evento.CodigoMotivoDevolucao);
 
                 throw new Exception("Não foi encontrado DE/PARA de Dado Adicional e CodigoMotivoDevolucao para " +
-                string.Format("[DadoAdicional: {0} | OidItem: {1}] ", 39769, evento.CodigoMotivoDevolucao) +
+                string.Format("[DadoAdicional: {0} | OidItem: {1}] ", (int)Oids.DadoAdicionalEventoRoteirizador, evento.CodigoMotivoDevolucao) +
                 string.Format("do ID Evento Roteirizador {0}. ", evento.IdInternoEventoRoteirizador) +
                 string.Format("Tipo de ocorrência SAC [{0} / {1}].", evento.CodigoEvento, evento.DescricaoEvento));
             }

@@ -55,7 +55,7 @@ namespace MonitorIntegracaoFusion.Business
                 LogInfo("");
 
                 LogInfo($"Buscando Transportadoras na API MU [Página:{contadorPaginacao}]");
-                var transportadoras = _muRepository.ObterTransportadoras(ultimaExecucaoComSucesso, 39733);
+                var transportadoras = _muRepository.ObterTransportadoras(ultimaExecucaoComSucesso, (int)Oids.IntegradorFusion);
                 if (transportadoras.HasError)
                     throw new Exception(transportadoras.Error.UserMessage);
                 if (!transportadoras.HasError && transportadoras.Data.Count == 0)

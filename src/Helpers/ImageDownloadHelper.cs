@@ -25,11 +25,10 @@ namespace MonitorIntegracaoFusion.Helpers
                             
                             try
                             {
-                                var diretorio = Directory.CreateDirectory(caminhoGravacao);
+                                Directory.CreateDirectory(caminhoGravacao);
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
-                                var erro = e.Message;
                             }                            
 
                             imagem.Save(saveLocation, ImageFormat.Jpeg);

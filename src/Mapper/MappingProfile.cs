@@ -62,7 +62,7 @@ namespace MonitorIntegracaoFusion.Mapper
 
             CreateMap<EventoFusionDto, EventoRoteirizadorDto>()
                 .ForMember(destino => destino.DataEvento, map => map.MapFrom(origem => origem.DataRegistroEvento))
-                .ForMember(destino => destino.IdRomaneio, map => map.MapFrom(origem => System.Convert.ToInt32(origem.IdRomaneio)))
+                .ForMember(destino => destino.IdRomaneio, map => map.MapFrom(origem => origem.IdRomaneio))
                 .ForMember(destino => destino.IdInternoEventoRoteirizador, map => map.MapFrom(origem => System.Convert.ToInt32(origem.IdEvento)))
                 .ForMember(destino => destino.LinkFotoCanhotoNF, map => map.MapFrom(origem => origem.LinkCanhoto))
                 .ForMember(destino => destino.Remessa, map => map.MapFrom(origem => origem.NumeroRemessa));

@@ -374,8 +374,7 @@ namespace MonitorIntegracaoFusion.ThreadManager
         {
             int timesleepMilliseconds = xmlMonitorIntegracaoFusionWriter.GetMilliseconds(tipo.ToString());
             DateTime lastExecutionTime = xmlMonitorIntegracaoFusionWriter.GetLastExecution(tipo.ToString());
-            bool TimesleepElapsed = DateTime.Now > lastExecutionTime.AddMilliseconds(timesleepMilliseconds);
-            return TimesleepElapsed;
+            return DateTime.Now > lastExecutionTime.AddMilliseconds(timesleepMilliseconds);
         }
 
         private string ObterUltimaExecucaoSucesso(TipoIntegracao tipo, XmlMonitorIntegracaoFusionWriter xmlMonitorIntegracaoFusionWriter)

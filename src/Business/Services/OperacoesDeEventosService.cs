@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using MonitorIntegracaoFusion.Business.Interfaces;
+using MonitorIntegracaoFusion.Enums;
 using MonitorIntegracaoFusion.Infrastructure.MU;
 using MonitorIntegracaoFusion.Infrastructure.MU.DTO;
 using MonitorIntegracaoFusion.Infrastructure.MU.Contracts;
@@ -18,7 +19,7 @@ namespace MonitorIntegracaoFusion.Business.Services
     public sealed class OperacoesDeEventosService : BaseService, IOperacoesDeEventosService
     {
         private static readonly string _nomeUsuarioMU = ConfigurationManager.AppSettings["loginApiMU"];
-        private static readonly bool _integrarSAM = ConfigurationManager.AppSettings["integrarSAM"] == null || ConfigurationManager.AppSettings["integrarSAM"]?.ToLower()?.TrimEnd() == "true" ? true : false;
+        private static readonly bool _integrarSAM = ConfigurationManager.AppSettings["integrarSAM"] == null || ConfigurationManager.AppSettings["integrarSAM"]?.ToLower()?.TrimEnd() == "true";
         private static readonly string _oidUsuarioCriadoPorSAM = ConfigurationManager.AppSettings["oidUsuarioCriadoPorSAM"];
         private static readonly string _oidGeracaoOcorrenciaSAM = ConfigurationManager.AppSettings["oidGeracaoOcorrenciaSAM"];
         private static readonly string _oidTipoOcorrenciaSAM = ConfigurationManager.AppSettings["oidTipoOcorrenciaSAM"];
@@ -95,7 +96,7 @@ namespace MonitorIntegracaoFusion.Business.Services
             var controleRoteirizadorNotaFiscalAtualizarRegistroDto = new ControleRoteirizadorNotaFiscalAtualizarStatusPorNotaDto
             {
                 NumeroOrdem = numeroOrdem,
-                OidStatus = 38621,
+                OidStatus = (int)SituacaoIntegracaoSistema.ProcessadoComErro,
                 Observacao = $"Não foi encontrado o código motivo de devolução [{oidNaoEncontrado}] no ERP."
             };            
 
@@ -295,7 +296,7 @@ namespace MonitorIntegracaoFusion.Business.Services
                 {
                     CodigoProduto = item.CodigoProdutoErp,
                     ItemPedido = itemPedido,
-                    Quantidade = Convert.ToDecimal(item.QuantidadeDevolvida)
+                    Quantidade = item.QuantidadeDevolvida
                 };
                 itensDevolvidosSam.Add(itemDevolvidoSam);
             }

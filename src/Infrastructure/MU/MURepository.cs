@@ -30,7 +30,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
         }
         private ResponseMuDto<R> GetSemResponse<R>(string url, Logger log = null)
         {
-            var muResult = null as dynamic;
+            dynamic muResult = null;
             Uri uriChamadaGet = null;
 
             try
@@ -311,14 +311,12 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 + (oidIntegracao != null ? "&OidIntegracao=" + oidIntegracao : string.Empty)
                 + (numeroPedido != null ? "&NumeroPedido=" + numeroPedido : string.Empty)
                 + (numeroRemessa != null ? "&Remessa=" + numeroRemessa : string.Empty)
-                + (dataInicial != null ? "&DataEmissaoInicial=" + (dataInicial != null ? ((DateTime)dataInicial).ToString("yyyy-MM-dd") : null) : string.Empty)
-                + (dataFinal != null ? "&DataEmissaoFinal=" + (dataFinal != null ? ((DateTime)dataFinal).ToString("yyyy-MM-dd") : null) : string.Empty)
+                + (dataInicial != null ? "&DataEmissaoInicial=" + dataInicial.Value.ToString("yyyy-MM-dd") : string.Empty)
+                + (dataFinal != null ? "&DataEmissaoFinal=" + dataFinal.Value.ToString("yyyy-MM-dd") : string.Empty)
                 + $"&numeroPagina={numeroPagina}"
                 + "&tamanhoPagina=" + ConfigurationManager.AppSettings["pageSize"];
 
-            var obterNotasFiscaisEnviadasResponse = JsonHttpClient.GetAsync<ResponseMuDto<PageMessageDto<NotaFiscalSaidaIntegracaoDto>>>(new Uri(parametros)).Result;
-
-            return obterNotasFiscaisEnviadasResponse;
+            return JsonHttpClient.GetAsync<ResponseMuDto<PageMessageDto<NotaFiscalSaidaIntegracaoDto>>>(new Uri(parametros)).Result;
         }
 
         public ResponseMuDto<PageMessageDto<ControleRoteirizadorPedidoDto>> ObterPorPedidoEItem(
@@ -339,14 +337,12 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 + (idItemPedido != null ? "&IdItemPedido=" + idItemPedido : string.Empty)
                 + (numeroPedido != null ? "&NumeroPedido=" + numeroPedido : string.Empty)
                 + (numeroRemessa != null ? "&Remessa=" + numeroRemessa : string.Empty)
-                + (dataInicial != null ? "&DataEmissaoInicial=" + (dataInicial != null ? ((DateTime)dataInicial).ToString("yyyy-MM-dd") : null) : string.Empty)
-                + (dataFinal != null ? "&DataEmissaoFinal=" + (dataFinal != null ? ((DateTime)dataFinal).ToString("yyyy-MM-dd") : null) : string.Empty)
+                + (dataInicial != null ? "&DataEmissaoInicial=" + dataInicial.Value.ToString("yyyy-MM-dd") : string.Empty)
+                + (dataFinal != null ? "&DataEmissaoFinal=" + dataFinal.Value.ToString("yyyy-MM-dd") : string.Empty)
                 + $"&numeroPagina={numeroPagina}"
                 + "&tamanhoPagina=1000";
 
-            var obterPorPedidoEItemResponse = JsonHttpClient.GetAsync<ResponseMuDto<PageMessageDto<ControleRoteirizadorPedidoDto>>>(new Uri(parametros), log: log).Result;
-
-            return obterPorPedidoEItemResponse;
+            return JsonHttpClient.GetAsync<ResponseMuDto<PageMessageDto<ControleRoteirizadorPedidoDto>>>(new Uri(parametros), log: log).Result;
         }
 
         public ResponseMuDto<IList<AditivoDto>> ObterAditivosPorDadoAdicional(int oidDadoAdicional, int oidItem)
@@ -375,14 +371,12 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 + (oidStatus != null ? "&OidStatus=" + oidStatus : string.Empty)
                 + (numeroPedido != null ? "&NumeroPedido=" + numeroPedido : string.Empty)
                 + (numeroRemessa != null ? "&Remessa=" + numeroRemessa : string.Empty)
-                + (dataFinal != null ? "&DataInicial=" + (dataInicial != null ? ((DateTime)dataInicial).ToString("yyyy-MM-dd") : null) : string.Empty)
-                + (dataFinal != null ? "&DataFinal=" + (dataFinal != null ? ((DateTime)dataFinal).ToString("yyyy-MM-dd") : null) : string.Empty)
+                + (dataFinal != null ? "&DataInicial=" + dataInicial?.ToString("yyyy-MM-dd") : string.Empty)
+                + (dataFinal != null ? "&DataFinal=" + dataFinal.Value.ToString("yyyy-MM-dd") : string.Empty)
                 + $"&numeroPagina={numeroPagina}"
                 + "&tamanhoPagina=" + ConfigurationManager.AppSettings["pageSize"];
 
-            var obterPorPedidoResponse = JsonHttpClient.GetAsync<ResponseMuDto<PageMessageDto<ControleRoteirizadorPedidoDto>>>(new Uri(parametros)).Result;
-
-            return obterPorPedidoResponse;
+            return JsonHttpClient.GetAsync<ResponseMuDto<PageMessageDto<ControleRoteirizadorPedidoDto>>>(new Uri(parametros)).Result;
         }
 
         public ResponseMuDto<IList<ControleRoteirizadorPedidoDto>> ObterPedidosCandidatosAExclusao()
@@ -391,9 +385,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                 + "ControleRoteirizadorPedido/ObterPedidosCandidatosAExclusao?token="
                 + _token.Token;
 
-            var obterPedidosCandidatosAExclusaoResponse = JsonHttpClient.GetAsync<ResponseMuDto<IList<ControleRoteirizadorPedidoDto>>>(new Uri(parametros)).Result;
-
-            return obterPedidosCandidatosAExclusaoResponse;
+            return JsonHttpClient.GetAsync<ResponseMuDto<IList<ControleRoteirizadorPedidoDto>>>(new Uri(parametros)).Result;
         }
 
         public ResponseMuDto<PageMessageDto<ControleRoteirizadorNotaFiscalDadosNFDto>> ObterControleRoteirizadorPorNota(FiltrosControleRoteirizadorPorNotaDto parametros)
@@ -514,9 +506,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
             if(log != null)
                 log.Information("Chamada API Mu: " + parametros);
 
-            var result = GetSemResponse<string>(parametros, log);
-
-            return result;
+            return GetSemResponse<string>(parametros, log);
         }
 
         public ResponseMuDto<bool> ConfirmarEntregaExpedicao(ConfirmarEntregaExpedicaoDto confirmarEntregaExpedicaoDto)
@@ -533,9 +523,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
         {
             string url = _urlBase + "EventoRoteirizador/ListarEventosNaoProcessados?token=" + _token.Token;
 
-            var request = GetComResponse<IList<EventoRoteirizadorDto>>(url, log);
-
-            return request;
+            return GetComResponse<IList<EventoRoteirizadorDto>>(url, log);
         }
         public ResponseMuDto<DateTime> ObterDataHoraBancoDeDados()
         {

@@ -1,5 +1,6 @@
 using GalraRo.MonitorIntegracaoFusion.Domain.Fusion;
 using GalraRo.MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion;
+using MonitorIntegracaoFusion.Enums;
 using MonitorIntegracaoFusion.Infrastructure.Fusion;
 using Newtonsoft.Json;
 using System;
@@ -75,7 +76,7 @@ namespace MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
 
         public int ObterOidPlataforma()
         {
-            return 39733;
+            return (int)Oids.IntegradorFusion;
         }
 
         public List<MonitorIntegracaoFusionDto.BuscarDados.EventoFusionDto> ObterEventos(int idInicial)

@@ -58,7 +58,7 @@ namespace GalraRo.MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
             }
             catch (AggregateException ex)
             {
-                if (ex.InnerException is TaskCanceledException canceledTask)
+                if (ex.InnerException is TaskCanceledException)
                 {
                     throw ex.InnerException;
                 }
@@ -105,7 +105,7 @@ namespace GalraRo.MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
             }
             catch (AggregateException ex)
             {
-                if (ex.InnerException is TaskCanceledException canceledTask)
+                if (ex.InnerException is TaskCanceledException)
                 {
                     throw ex.InnerException;
                 }
@@ -128,9 +128,9 @@ namespace GalraRo.MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
             var doc = new XDocument(
                             new XDeclaration("1.0", "UTF-8", "no"),
                             new XElement(soap + "Envelope",
-                                    new XAttribute((XNamespace)XNamespace.Xmlns + "xsi", xsi),
-                                    new XAttribute((XNamespace)XNamespace.Xmlns + "xsd", xsd),
-                                    new XAttribute((XNamespace)XNamespace.Xmlns + "soap", soap),
+                                    new XAttribute(XNamespace.Xmlns + "xsi", xsi),
+                                    new XAttribute(XNamespace.Xmlns + "xsd", xsd),
+                                    new XAttribute(XNamespace.Xmlns + "soap", soap),
                                     new XElement(soap + "Body",
                                         new XElement(xmlns + metodo,
                                             new XElement(xmlns + "login", usuario),
@@ -151,9 +151,9 @@ namespace GalraRo.MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
             var doc = new XDocument(
                             new XDeclaration("1.0", "UTF-8", "no"),
                             new XElement(soap + "Envelope",
-                                    new XAttribute((XNamespace)XNamespace.Xmlns + "xsi", xsi),
-                                    new XAttribute((XNamespace)XNamespace.Xmlns + "xsd", xsd),
-                                    new XAttribute((XNamespace)XNamespace.Xmlns + "soap", soap),
+                                    new XAttribute(XNamespace.Xmlns + "xsi", xsi),
+                                    new XAttribute(XNamespace.Xmlns + "xsd", xsd),
+                                    new XAttribute(XNamespace.Xmlns + "soap", soap),
                                     new XElement(soap + "Body",
                                         new XElement(xmlns + metodo,
                                             new XElement(xmlns + "login", usuario),
