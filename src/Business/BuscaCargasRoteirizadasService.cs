@@ -204,8 +204,7 @@ namespace MonitorIntegracaoFusion.Business
             {
                 string nomeEstacao = Environment.GetEnvironmentVariable("COMPUTERNAME") ?? "Estação_Não_Encontrada";
                 LogInfo($"Sinalizando carga inconsistente [Número Carga: {carga.NumeroCarga} | Código Integracação: {carga.CodigoIntegracao} | Motivo: {motivo}] na API Fusion.");
-                EnviarCargaDto enviarCargaDto = new
-                EnviarCargaDto
+                EnviarCargaDto enviarCargaDto = new EnviarCargaDto
                 {
                     CodigoIntegracao = Convert.ToInt32(carga.CodigoIntegracao),
                     CargaErp = cargaErp,
@@ -230,8 +229,7 @@ namespace MonitorIntegracaoFusion.Business
             {
                 string nomeEstacao = Environment.GetEnvironmentVariable("COMPUTERNAME") ?? "Estação_Não_Encontrada";
                 LogInfo($"Finalizando carga do Tipo: '{carga.TipoCarga}': [Número Carga: {carga.NumeroCarga} | Código Integracação: {carga.CodigoIntegracao}] na API Fusion.");
-                EnviarCargaDto enviarCargaDto = new
-                EnviarCargaDto
+                EnviarCargaDto enviarCargaDto = new EnviarCargaDto
                 {
                     CodigoIntegracao = Convert.ToInt32(carga.CodigoIntegracao),
                     CargaErp = cargaErp,
@@ -256,8 +254,7 @@ namespace MonitorIntegracaoFusion.Business
             {
                 LogInfo($"Enviando carga gerada pelo ERP " +
                             $"[{novaCarga} para a carga [{carga.NumeroCarga}] da API Fusion.");
-                EnviarCargaDto enviarCargaDto = new
-                               EnviarCargaDto
+                EnviarCargaDto enviarCargaDto = new EnviarCargaDto
                 {
                     CodigoIntegracao = Convert.ToInt32(carga.CodigoIntegracao),
                     CargaErp = novaCarga.ToString()
@@ -357,8 +354,7 @@ namespace MonitorIntegracaoFusion.Business
         {
             int pedido = 0;
             int remessa = 0;
-            AtualizarCargaDto atualizarCargaDto = new
-            AtualizarCargaDto
+            AtualizarCargaDto atualizarCargaDto = new AtualizarCargaDto
             {
                 CargaRoteirizador = Convert.ToInt32(carga.NumeroCarga),
                 CodigoTransportadora = carga.CodigoVeiculo,
@@ -546,8 +542,7 @@ namespace MonitorIntegracaoFusion.Business
         {
             int pedido = 0;
             int remessa = 0;
-            AtualizarDadosCargaRoteirizadorDto atualizarDadosCargaDto = new
-            AtualizarDadosCargaRoteirizadorDto
+            AtualizarDadosCargaRoteirizadorDto atualizarDadosCargaDto = new AtualizarDadosCargaRoteirizadorDto
             {
                 Orcamentos = new List<OrcamentoCargaDto>()
             };

@@ -193,7 +193,7 @@ namespace MonitorIntegracaoFusion.Business
                 GravarEventoRoteirizador(evento, nameof(evento.AdicionarControleRoteirizadorNotaFiscal));
                 return;
             }
-            if ((evento.CodigoEvento == 998 || evento.CodigoEvento == 999))
+            if (evento.CodigoEvento == 998 || evento.CodigoEvento == 999)
             {
 
                 try

@@ -33,7 +33,7 @@ namespace MonitorIntegracaoFusion.Business
         {
             var dataAtual = DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_");
             _log = new LoggerConfiguration()
-                            .WriteTo.File(ConfigurationManager.AppSettings["logsPath"] + String.Format($"/{TipoIntegracao.EnviarTransportadoras}/{dataAtual}.txt"), shared: true, rollingInterval: RollingInterval.Infinite, retainedFileCountLimit: 31, fileSizeLimitBytes: 1073741824, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
+                            .WriteTo.File(ConfigurationManager.AppSettings["logsPath"] + $"/{TipoIntegracao.EnviarTransportadoras}/{dataAtual}.txt", shared: true, rollingInterval: RollingInterval.Infinite, retainedFileCountLimit: 31, fileSizeLimitBytes: 1073741824, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
                             .CreateLogger();
             this.SetLogger(_log);
         }
