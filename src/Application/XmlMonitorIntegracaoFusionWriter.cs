@@ -168,14 +168,14 @@ namespace MonitorIntegracaoFusion.Application
         private void CopyXmlDocument(string oldfile, string newfile, XElement xml)
         {
 
-            var d = new System.Xml.XmlDocument();
-            d.Load(oldfile);
+            var documento = new System.Xml.XmlDocument();
+            documento.Load(oldfile);
 
             if (File.Exists(newfile))
             {
                 File.Delete(newfile);
             }
-            d.Save(newfile);
+            documento.Save(newfile);
 
         }
 
