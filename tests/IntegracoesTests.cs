@@ -17,7 +17,7 @@ namespace MonitorIntegracaoFusion.Tests
     [Collection(ColecaoMonitor.Nome)]
     public class IntegracoesTests
     {
-        private const int Enviado = 38619, ProcessadoComSucesso = 38620, ProcessadoComErro = 38621, EnvioExclusaoOk = 39849, SefazAutorizado = 39850;
+        private const int Enviado = 38619, ProcessadoComSucesso = 38620, ProcessadoComErro = 38621, ExcluidoComSucesso = 39849, SefazAutorizado = 39850;
         private readonly AmbienteDeTeste _ambiente;
 
         public IntegracoesTests(AmbienteDeTeste ambiente)
@@ -136,7 +136,7 @@ namespace MonitorIntegracaoFusion.Tests
         {
             _ambiente.ExcluirPedidosCarga();
 
-            Assert.Equal(EnvioExclusaoOk, _ambiente.Servidores.MU.ControlePedidos.Single(c => c.NumeroPedido == 1006).OidStatus);
+            Assert.Equal(ExcluidoComSucesso, _ambiente.Servidores.MU.ControlePedidos.Single(c => c.NumeroPedido == 1006).OidStatus);
             Assert.Equal("N", (string)_ambiente.Servidores.Fusion.Pedidos["1006-1"]["podeformarcarga"]);
         }
 
@@ -190,7 +190,7 @@ namespace MonitorIntegracaoFusion.Tests
 
             Assert.NotEqual(Guid.Empty, escritor.GetUuid("ExcluirPedidoCarga"));
             Assert.True(escritor.GetLastExecution("ExcluirPedidoCarga") > DateTime.Now.AddMinutes(-1));
-            Assert.Equal(EnvioExclusaoOk, _ambiente.Servidores.MU.ControlePedidos.Single(c => c.NumeroPedido == 1006).OidStatus);
+            Assert.Equal(ExcluidoComSucesso, _ambiente.Servidores.MU.ControlePedidos.Single(c => c.NumeroPedido == 1006).OidStatus);
             Assert.Equal(Guid.Empty, escritor.GetUuid("ExcluirNotaCarga"));
             Assert.Equal(SefazAutorizado, _ambiente.Servidores.MU.ControleNotasFiscais.Single(c => c.NumeroOrdem == 90005).OidStatus);
         }

@@ -13,7 +13,7 @@ namespace MonitorIntegracaoFusion.Stubs.MU
     {
         public const int StatusEnviado = 38619;
         public const int StatusProcessadoComSucesso = 38620;
-        public const int StatusEnvioExclusaoOk = 39849;
+        public const int StatusExcluidoComSucesso = 39849;
 
         public Usuario Usuario { get; set; }
         public string VersaoAplicacao { get; set; }
@@ -48,7 +48,7 @@ namespace MonitorIntegracaoFusion.Stubs.MU
         public NotaFiscal Nota(int numeroOrdem) => NotasFiscais.FirstOrDefault(n => n.NumeroOrdem == numeroOrdem);
 
         public bool PedidoEnviadoComSucesso(int numeroPedido) => ControlePedidos.Any(c => c.NumeroPedido == numeroPedido
-            && (c.OidStatus == StatusEnviado || c.OidStatus == StatusProcessadoComSucesso || c.OidStatus == StatusEnvioExclusaoOk));
+            && (c.OidStatus == StatusEnviado || c.OidStatus == StatusProcessadoComSucesso || c.OidStatus == StatusExcluidoComSucesso));
 
         public ControlePedido ControleRoteirizado(int numeroPedido) =>
             ControlePedidos.Where(c => c.NumeroPedido == numeroPedido && c.IdRomaneioRoteirizador > 0).OrderByDescending(c => c.Remessa).FirstOrDefault();

@@ -226,7 +226,7 @@ namespace MonitorIntegracaoFusion.Stubs.MU
         private static object ObterPedidosCandidatosAExclusao(EstadoMU estado, Requisicao r) => Ok(estado.ControlePedidos
             .Where(c => estado.Pedido(c.NumeroPedido)?.CanceladoNoErp == true && !string.IsNullOrEmpty(c.JsonEnviadoRoteirizador))
             .GroupBy(c => new { c.NumeroPedido, c.Remessa })
-            .Where(g => g.All(c => c.OidStatus != EstadoMU.StatusEnvioExclusaoOk))
+            .Where(g => g.All(c => c.OidStatus != EstadoMU.StatusExcluidoComSucesso))
             .Select(g => g.First()).ToList());
 
         private static object AtualizarCarga(EstadoMU estado, Requisicao r)
