@@ -66,7 +66,7 @@ namespace MonitorIntegracaoFusion.Tests
             Assert.Equal(Enviado, controles["002"].OidStatus);
             // O erro do Fusion para o terceiro veículo da lista (índice 2) fica na transportadora 003.
             Assert.Equal(ProcessadoComErro, controles["003"].OidStatus);
-            Assert.StartsWith("2&lt;", controles["003"].Observacao);
+            Assert.Equal("2<br>Veículo sem descricao.", controles["003"].Observacao);
 
             // Com o Fusion recusando o envio, a execução não conta como sucesso: a data da última execução com sucesso fica.
             _ambiente.Servidores.Fusion.Usuario.Senha = "outra";
@@ -143,12 +143,17 @@ namespace MonitorIntegracaoFusion.Tests
         [Fact]
         public void ObterEventosRoteirizador_GravaNaMuOsEventosDasCargasComNumeroNoErp()
         {
+            // O texto do motorista com & e < chega à MU como o Fusion o mandou.
+            var eventoFusion = _ambiente.Servidores.Fusion.Eventos.First();
+            eventoFusion.Seed.ObservacaoMotorista = "Portão azul & fundos <ligar>";
+
             _ambiente.ObterEventos();
 
             var eventos = _ambiente.Servidores.MU.Eventos;
             Assert.Equal(_ambiente.Servidores.Fusion.Eventos.Select(e => e.Id), eventos.Select(e => (int)e["IdInternoEventoRoteirizador"]));
             Assert.All(eventos, e => { Assert.Equal(7000, (int)e["IdRomaneio"]); Assert.Equal(5000, (int)e["NumeroCarga"]); });
             Assert.Equal(1000, (int)eventos.Single(e => (int)e["CodigoEvento"] == 21)["NumeroPedido"]);
+            Assert.Equal("Portão azul & fundos <ligar>", (string)eventos.Single(e => (int)e["IdInternoEventoRoteirizador"] == eventoFusion.Id)["ObservacaoMotorista"]);
         }
 
         [Fact]

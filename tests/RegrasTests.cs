@@ -1,4 +1,5 @@
 using MonitorIntegracaoFusion.Application;
+using MonitorIntegracaoFusion.Business.Interfaces;
 using MonitorIntegracaoFusion.Infrastructure.MU;
 using MonitorIntegracaoFusion.Infrastructure.MU.DTO;
 using MonitorIntegracaoFusion.Stubs.MU;
@@ -30,8 +31,10 @@ namespace MonitorIntegracaoFusion.Tests
 
         private JObject PedidoFusion(string pedidoRemessa) => _ambiente.Servidores.Fusion.Pedidos[pedidoRemessa];
 
-        private string UltimaLinhaDoLog(string integracao) =>
-            File.ReadLines(Path.Combine(_ambiente.Pasta, "logs", integracao, DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_") + ".txt")).Last();
+        private string ArquivoDeLog(string integracao) =>
+            Path.Combine(_ambiente.Pasta, "logs", integracao, DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_") + ".txt");
+
+        private string UltimaLinhaDoLog(string integracao) => File.ReadLines(ArquivoDeLog(integracao)).Last();
 
         private JObject Evento(int codigo, int pedido) => _ambiente.Servidores.MU.Eventos.Single(e => (int)e["CodigoEvento"] == codigo && (int)e["NumeroPedido"] == pedido);
 
@@ -119,12 +122,18 @@ namespace MonitorIntegracaoFusion.Tests
         public void BuscarCargas_CargaSemMotorista_SinalizaInconsistenciaNoFusion_SemGerarCargaNoErp()
         {
             _ambiente.EnviarPedidos();
+            // Na mesma execução, depois da 7005, vem o cancelamento da 7006, que dá certo.
+            _ambiente.Servidores.Fusion.Carga(7006).EtapaAtual = 1;
 
             _ambiente.BuscarCargasRoteirizadas();
 
             Assert.Contains("Carga não possui transportadora e/ou motorista.", _ambiente.Servidores.Fusion.Carga(7005).Inconsistencia);
             Assert.DoesNotContain(_ambiente.Servidores.MU.Cargas, c => c.CargaRoteirizador == 7005);
             Assert.Equal(0, _ambiente.Servidores.MU.ControlePedidos.Single(c => c.NumeroPedido == 1007).IdRomaneioRoteirizador);
+            var log = File.ReadLines(ArquivoDeLog("BuscarCargasRoteirizadas")).ToList();
+            Assert.EndsWith("processada com SUCESSO.", log.Last(l => l.Contains("processada com")));
+            Assert.Contains(log, l => l.Contains($"{Main._versaoMonitor} - Erro ao processar carga Fusion [Nº: 7005"));
+            Assert.DoesNotContain(log, l => l.Contains($"{Main._versaoMonitor} - {Main._versaoMonitor} - "));
         }
 
         [Fact]
@@ -248,9 +257,58 @@ namespace MonitorIntegracaoFusion.Tests
         }
 
         [Fact]
+        public void Servicos_ChamadosDeNovo_FechamOLogDaChamadaAnterior()
+        {
+            // O gerenciador de threads chama a mesma instância de cada serviço a cada intervalo.
+            var transportadoras = _ambiente.Servico<ITransportadorasService>();
+            transportadoras.OnFinalizar += (sucesso, data) => { };
+            var pedidos = _ambiente.Servico<IPedidosService>();
+            pedidos.OnFinalizar += () => { };
+            var cargas = _ambiente.Servico<IBuscaCargasRoteirizadasService>();
+            cargas.OnFinalizar += () => { };
+            var notas = _ambiente.Servico<IEnvioNotasService>();
+            notas.OnFinalizar += () => { };
+            var exclusaoNotas = _ambiente.Servico<IExcluirNotaCargaService>();
+            exclusaoNotas.OnFinalizar += () => { };
+            var exclusaoPedidos = _ambiente.Servico<IExcluirPedidoCargaService>();
+            exclusaoPedidos.OnFinalizar += () => { };
+            var obterEventos = _ambiente.Servico<IObterEventosRoteirizadorService>();
+            obterEventos.OnFinalizar += () => { };
+            var processarEventos = _ambiente.Servico<IProcessarEventosRoteirizadorService>();
+            processarEventos.OnFinalizar += () => { };
+
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("Seguranca", _ambiente.Servico<ITokenService>().ObterTokenApiMU);
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("EnviarTransportadoras", () => transportadoras.EnviarTransportadorasFusion(null));
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("EnviarPedidos", pedidos.EnviarPedidos);
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("BuscarCargasRoteirizadas", cargas.BuscarCargasRoteirizadas);
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("EnviarNotasFiscais", notas.EnviarNotas);
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("ExcluirNotaCarga", exclusaoNotas.ExcluirNotasCarga);
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("ExcluirPedidoCarga", exclusaoPedidos.ExcluirPedidosCarga);
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("ObterEventosRoteirizador", obterEventos.ObterEventosRoteirizador);
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("ProcessarEventosRoteirizador", processarEventos.ProcessarEventosRoteirizador);
+        }
+
+        private void AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos(string integracao, Action chamar)
+        {
+            chamar();
+            var abertos = ArquivosAbertos(ArquivoDeLog(integracao));
+            chamar();
+            chamar();
+            Assert.True(ArquivosAbertos(ArquivoDeLog(integracao)) <= abertos, $"{integracao} deixou aberto o log da chamada anterior.");
+        }
+
+        // Os descritores de arquivo deste processo (Linux) que apontam para o arquivo.
+        private static int ArquivosAbertos(string arquivo) => new DirectoryInfo("/proc/self/fd").GetFileSystemInfos()
+            .Count(descritor => { try { return descritor.LinkTarget == arquivo; } catch (IOException) { return false; } });
+
+        [Fact]
         public void XmlMonitor_ArquivoVazio_RestauraOBackup()
         {
             var escritor = _ambiente.NovoXmlDoMonitor();
+            // Logo depois de criado, antes de qualquer outra gravação, o backup já tem as integrações.
+            File.WriteAllText(escritor.CarregarCaminhoCompletoArquivoXML(), string.Empty);
+            Assert.False(escritor.IsToBeExecuted("EnviarPedidos"));
+
             var uuid = Guid.NewGuid();
             escritor.UpdateUuid("EnviarPedidos", uuid);
 

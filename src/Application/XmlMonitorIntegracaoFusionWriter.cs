@@ -201,7 +201,7 @@ namespace MonitorIntegracaoFusion.Application
             {
                 var errorString = "Erro ao carregar arquivo de configuração das threads (XML): " + e.Message + " Verifique se o arquivo não está vazio ou corrompido.";
                 _logger.Error(errorString);
-                throw new Exception(errorString, e.InnerException);
+                throw new Exception(errorString, e);
             }
         }
 
@@ -229,7 +229,7 @@ namespace MonitorIntegracaoFusion.Application
                 {
                     var errorString = "Erro ao carregar arquivo de configuração das threads (XML): " + e.Message + " Verifique se o arquivo não está vazio ou corrompido.";
                     _logger.Error(errorString);
-                    throw new Exception(errorString, e.InnerException);
+                    throw new Exception(errorString, e);
                 }
             }
         }
@@ -251,7 +251,7 @@ namespace MonitorIntegracaoFusion.Application
             XElement xml = CarregarArquivoXml();
             xml.Add(integracaoXml);
 
-            xml.Save(CarregarCaminhoCompletoArquivoXML());
+            SaveXML(xml);
         }
 
         private string ObterValorDefaultCampo(string campo, string nome, int tempo)

@@ -36,6 +36,7 @@ namespace MonitorIntegracaoFusion.Business
         private void ConfigurarLog()
         {
             string data = DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_");
+            _log?.Dispose();
             _log = new LoggerConfiguration().WriteTo.File(ConfigurationManager.AppSettings["logsPath"] + $"/{TipoIntegracao.BuscarCargasRoteirizadas}/{data}.txt", shared: true)
                                                 .CreateLogger();
             SetLogger(_log);
@@ -72,6 +73,7 @@ namespace MonitorIntegracaoFusion.Business
                     foreach (var carga in cargas)
                     {
                         LogInfo($"Processando carga {totalProcessado} de {cargas.Count}.");
+                        atualizarCargaFusionComErroEmAlgumMomento = false;
                         if (carga.TipoCarga.Equals("T10_ROMANEIO_MONTAGEM_CARGA"))
                         {
                             LogInfo($"Carga [{carga.NumeroCarga}] do tipo [{carga.TipoCarga}]. Iniciando processamento.");

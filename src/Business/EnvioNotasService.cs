@@ -37,6 +37,7 @@ namespace MonitorIntegracaoFusion.Business
         {
             var dataAtual = DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_");
 
+            _log?.Dispose();
             _log = new LoggerConfiguration()
                 .WriteTo.File(ConfigurationManager.AppSettings["logsPath"] + $"/{TipoIntegracao.EnviarNotasFiscais}/{dataAtual}.txt", fileSizeLimitBytes: 1073741824, shared: true, retainedFileCountLimit: 31)
                 .CreateLogger();
@@ -246,7 +247,7 @@ namespace MonitorIntegracaoFusion.Business
             var erro = false;
 
             foreach (var item in nota.Itens)
-                erro = _controleRoteirizacao.GravarControleRoteirizadorRetornoEnvioNotas(nota.NumeroOrdem, retornoEnvioFusion.JsonEnvio, retornoEnvioFusion.MensagemRetorno, retornoEnvioFusion.Situacao, item, idRomaneio, TipoIntegracao.EnviarNotasFiscais, nota.NumeroNotaFiscal);
+                erro = _controleRoteirizacao.GravarControleRoteirizadorRetornoEnvioNotas(nota.NumeroOrdem, retornoEnvioFusion.JsonEnvio, retornoEnvioFusion.MensagemRetorno, retornoEnvioFusion.Situacao, item, idRomaneio, TipoIntegracao.EnviarNotasFiscais, nota.NumeroNotaFiscal) || erro;
 
             return erro;
         }

@@ -37,6 +37,7 @@ namespace MonitorIntegracaoFusion.Business
         {
             var data = DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_");
             var logPath = ConfigurationManager.AppSettings["logsPath"] + $"/{TipoIntegracao.ObterEventosRoteirizador}/{data}.txt";
+            _log?.Dispose();
             _log = new LoggerConfiguration()
                .WriteTo.File(logPath, shared: true)
                .CreateLogger();

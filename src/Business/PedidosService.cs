@@ -39,6 +39,7 @@ namespace MonitorIntegracaoFusion.Business
         {
             var logName = DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_");
 
+            _log?.Dispose();
             _log = new LoggerConfiguration()
            .WriteTo.File($"{ConfigurationManager.AppSettings["logsPath"]}/{TipoIntegracao.EnviarPedidos}/{logName}.txt", outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}", fileSizeLimitBytes: 1073741824, retainedFileCountLimit: 31, shared: true)
            .CreateLogger();
@@ -141,6 +142,7 @@ namespace MonitorIntegracaoFusion.Business
                     {
                         LogError($"Erro ao gerar remessa para o pedido [{item.NumeroPedido}] cargaERP [{item.CargaERP}]. " +
                             $"Retorno: [NumeroPedido: {remessa.Data.NumeroOrcamento} | NumeroRemessa: {remessa.Data.NumeroRemessa}].");
+                        erroAoInserir = true;
                     }
                 }
                 catch (Exception e)
@@ -164,7 +166,7 @@ namespace MonitorIntegracaoFusion.Business
             foreach (var itemPedido in carga.ListaProdutos)
             {
                 erroAoInserir = _controleRoteirizacao.GravarAtualizarControleRoteirizadorPedido(carga.NumeroPedido,
-                    carga.Remessa, retornoEnvioFusion.JsonEnvio, retornoEnvioFusion.MensagemRetorno, retornoEnvioFusion.Situacao, itemPedido.IdItem, TipoIntegracao.EnviarPedidos);
+                    carga.Remessa, retornoEnvioFusion.JsonEnvio, retornoEnvioFusion.MensagemRetorno, retornoEnvioFusion.Situacao, itemPedido.IdItem, TipoIntegracao.EnviarPedidos) || erroAoInserir;
             }
 
             return erroAoInserir;

@@ -49,6 +49,7 @@ namespace MonitorIntegracaoFusion.Business
         {
             string agora = DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_");
 
+            _log?.Dispose();
             _log = new LoggerConfiguration()
                 .WriteTo
                 .File(ConfigurationManager.AppSettings["logsPath"] + string.Format("/{0}/{1}.txt", TipoIntegracao.ProcessarEventosRoteirizador, agora),

@@ -32,6 +32,7 @@ namespace MonitorIntegracaoFusion.Business
         private void ConfigurarLog()
         {
             var dataAtual = DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_");
+            _log?.Dispose();
             _log = new LoggerConfiguration()
                             .WriteTo.File(ConfigurationManager.AppSettings["logsPath"] + $"/{TipoIntegracao.EnviarTransportadoras}/{dataAtual}.txt", shared: true, rollingInterval: RollingInterval.Infinite, retainedFileCountLimit: 31, fileSizeLimitBytes: 1073741824, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
                             .CreateLogger();
@@ -184,7 +185,7 @@ namespace MonitorIntegracaoFusion.Business
 
         private static int ObterIndiceDoObjetoNaMensagemDeErro(string item)
         {
-            return Convert.ToInt32(Regex.Match(item, @"\d+&lt").ToString().Split("&")[0]);
+            return Convert.ToInt32(Regex.Match(item, @"\d+<").ToString().Split("<")[0]);
         }
 
         private void TratarListaSucesso(List<VeiculoDto> listaVeiculos, IList<string> listaSucessos)
@@ -221,6 +222,8 @@ namespace MonitorIntegracaoFusion.Business
         {
             LogInfo($"Obtendo Data/Hora atual Banco de Dados.");
             var dataHoraBD = _muRepository.ObterDataHoraBancoDeDados();
+            if (dataHoraBD.HasError)
+                throw new Exception(dataHoraBD.Error.UserMessage);
             LogInfo($"Data/Hora atual Banco de Dados obtida com sucesso.");
             return dataHoraBD.Data;
         }

@@ -23,13 +23,7 @@ namespace MonitorIntegracaoFusion.Helpers
                             // Path where the image will be saved
                             string saveLocation = caminhoGravacao + "\\" + nomeImagem;
                             
-                            try
-                            {
-                                Directory.CreateDirectory(caminhoGravacao);
-                            }
-                            catch (Exception)
-                            {
-                            }                            
+                            Directory.CreateDirectory(caminhoGravacao);
 
                             imagem.Save(saveLocation, ImageFormat.Jpeg);
 

@@ -39,7 +39,7 @@ namespace MonitorIntegracaoFusion.Business.Services
         }
         protected void LogError(string mensagem, Exception ex = null)
         {
-            LogInfo(_versaoMonitor + " - " + mensagem);
+            LogInfo(mensagem);
             _logger.Error(_versaoMonitor + " - " + mensagem);
 
             if (ex != null)

@@ -21,6 +21,7 @@ namespace MonitorIntegracaoFusion.Business.Services
         private void ConfigurarLog()
         {
             var data = DateTime.Now.ToString("dd/MM/yyyy").Replace("/", "_");
+            _logger?.Dispose();
             _logger = new LoggerConfiguration()
                 .WriteTo.File(ConfigurationManager.AppSettings["logsPath"] + "/Seguranca/" + data + ".txt", shared: true)
                 .CreateLogger();

@@ -553,7 +553,7 @@ namespace MonitorIntegracaoFusion.Infrastructure.MU
                         {
                             GetToken();
 
-                            muResult = JsonHttpClient.GetAsync<dynamic>(new Uri(uriChamadaGet)).Result;
+                            muResult = JsonHttpClient.GetAsync<VersaoMuApiDto>(new Uri(uriChamadaGet)).Result;
 
                             return true;
                         }

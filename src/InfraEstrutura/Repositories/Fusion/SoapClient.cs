@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 
@@ -174,12 +173,9 @@ namespace GalraRo.MonitorIntegracaoFusion.InfraEstrutura.Repositories.Fusion
 
         private static string DeserializarXml(string xml)
         {
-            var pattern = @"<resParam xsi:type=""xsd:string"">(.*)</resParam>";
-            var regex = new Regex(pattern);
+            var resParam = XDocument.Parse(xml).Descendants().FirstOrDefault(elemento => elemento.Name.LocalName == "resParam");
 
-            var match = regex.Match(xml);
-
-            return Convert.ToString(match.Groups[1]);
+            return resParam?.Value ?? string.Empty;
         }
     }
 }
