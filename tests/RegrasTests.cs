@@ -259,41 +259,26 @@ namespace MonitorIntegracaoFusion.Tests
         [Fact]
         public void Servicos_ChamadosDeNovo_FechamOLogDaChamadaAnterior()
         {
-            // O gerenciador de threads chama a mesma instância de cada serviço a cada intervalo.
-            var transportadoras = _ambiente.Servico<ITransportadorasService>();
-            transportadoras.OnFinalizar += (sucesso, data) => { };
-            var pedidos = _ambiente.Servico<IPedidosService>();
-            pedidos.OnFinalizar += () => { };
-            var cargas = _ambiente.Servico<IBuscaCargasRoteirizadasService>();
-            cargas.OnFinalizar += () => { };
-            var notas = _ambiente.Servico<IEnvioNotasService>();
-            notas.OnFinalizar += () => { };
-            var exclusaoNotas = _ambiente.Servico<IExcluirNotaCargaService>();
-            exclusaoNotas.OnFinalizar += () => { };
-            var exclusaoPedidos = _ambiente.Servico<IExcluirPedidoCargaService>();
-            exclusaoPedidos.OnFinalizar += () => { };
-            var obterEventos = _ambiente.Servico<IObterEventosRoteirizadorService>();
-            obterEventos.OnFinalizar += () => { };
-            var processarEventos = _ambiente.Servico<IProcessarEventosRoteirizadorService>();
-            processarEventos.OnFinalizar += () => { };
-
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("Seguranca", _ambiente.Servico<ITokenService>().ObterTokenApiMU);
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("EnviarTransportadoras", () => transportadoras.EnviarTransportadorasFusion(null));
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("EnviarPedidos", pedidos.EnviarPedidos);
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("BuscarCargasRoteirizadas", cargas.BuscarCargasRoteirizadas);
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("EnviarNotasFiscais", notas.EnviarNotas);
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("ExcluirNotaCarga", exclusaoNotas.ExcluirNotasCarga);
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("ExcluirPedidoCarga", exclusaoPedidos.ExcluirPedidosCarga);
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("ObterEventosRoteirizador", obterEventos.ObterEventosRoteirizador);
-            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos("ProcessarEventosRoteirizador", processarEventos.ProcessarEventosRoteirizador);
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<ITokenService>("Seguranca", s => { }, s => s.ObterTokenApiMU());
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<ITransportadorasService>("EnviarTransportadoras", s => s.OnFinalizar += (sucesso, data) => { }, s => s.EnviarTransportadorasFusion(null));
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<IPedidosService>("EnviarPedidos", s => s.OnFinalizar += () => { }, s => s.EnviarPedidos());
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<IBuscaCargasRoteirizadasService>("BuscarCargasRoteirizadas", s => s.OnFinalizar += () => { }, s => s.BuscarCargasRoteirizadas());
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<IEnvioNotasService>("EnviarNotasFiscais", s => s.OnFinalizar += () => { }, s => s.EnviarNotas());
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<IExcluirNotaCargaService>("ExcluirNotaCarga", s => s.OnFinalizar += () => { }, s => s.ExcluirNotasCarga());
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<IExcluirPedidoCargaService>("ExcluirPedidoCarga", s => s.OnFinalizar += () => { }, s => s.ExcluirPedidosCarga());
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<IObterEventosRoteirizadorService>("ObterEventosRoteirizador", s => s.OnFinalizar += () => { }, s => s.ObterEventosRoteirizador());
+            AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<IProcessarEventosRoteirizadorService>("ProcessarEventosRoteirizador", s => s.OnFinalizar += () => { }, s => s.ProcessarEventosRoteirizador());
         }
 
-        private void AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos(string integracao, Action chamar)
+        // O gerenciador de threads chama a mesma instância de cada serviço a cada intervalo.
+        private void AoChamarDeNovo_ContinuaComOsMesmosArquivosAbertos<T>(string integracao, Action<T> inscrever, Action<T> chamar)
         {
-            chamar();
+            var servico = _ambiente.Servico<T>();
+            inscrever(servico);
+            chamar(servico);
             var abertos = ArquivosAbertos(ArquivoDeLog(integracao));
-            chamar();
-            chamar();
+            chamar(servico);
+            chamar(servico);
             Assert.True(ArquivosAbertos(ArquivoDeLog(integracao)) <= abertos, $"{integracao} deixou aberto o log da chamada anterior.");
         }
 
